@@ -96,11 +96,9 @@ namespace ServerTemperatura
         {
             // For example, 20 °C gives 20 × 1.8 + 32 = 68 °F.
             double tf = (tc * 1.8) + 32;
-            var bilanciaTermometro = ('F' == um)
+            return ('F' == um)
                 ? $"{tf:N1} °{um}"
                 : $"{tc:N1} °{um}";
-
-            return bilanciaTermometro;
         }
     }
 }
